@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -15,7 +16,7 @@ namespace SAMPLauncher
         // Имя exe-файла "лаунчера"
         string launcherFile = "ExampleClient.exe";
         // Файл с обновлениями
-        string launcherUrl = "https://updates.example/launcher/Release.rar";
+        string launcherUrl = ConfigurationManager.AppSettings["launcherUrl"];
         // Файл, хранящий дату последнего обновления лаунчера
         string versionInfoFile = "appLastMod.ver";
 

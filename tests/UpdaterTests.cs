@@ -76,7 +76,7 @@ namespace SAMPLauncher.Tests
             RunClient();
             Assert.True(Directory.Exists(Path.Combine(app, "Updater")));
             // Третий запрос делает ExampleClient.exe, снова запущенный после распаковки
-            for (int i = 0; i < 300 && requests < 3; i++)
+            for (int i = 0; i < 300 && Volatile.Read(ref requests) < 3; i++)
                 Thread.Sleep(100);
             Assert.Equal(3, requests);
             Assert.Equal("data/news.txt", File.ReadAllText(Path.Combine(app, "data", "news.txt")));

@@ -34,9 +34,11 @@ namespace SAMPLauncher
             if ((args.Length > 1) && (args[1] == unpackerModeKeyword))
             {
                 updatesFile = args[2];
+                serverModifiedDatetime = new DateTime(long.Parse(args[3]));
                 Thread.Sleep(1000);
                 if (UnpackUpdates())
                 {
+                    SaveLastModifiedDate();
                     string launcherApp = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(updatesFile)), launcherFile);
                     Process.Start(launcherApp);
                     Environment.Exit(0);
@@ -53,7 +55,6 @@ namespace SAMPLauncher
             else if (localModifiedDatetime != serverModifiedDatetime)
                 if (DownloadNewVersion())
                 {
-                    SaveLastModifiedDate();
                     StartUnpacker();
                 }
         }
@@ -107,7 +108,7 @@ namespace SAMPLauncher
         /// </summary>
         private void SaveLastModifiedDate()
         {
-            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, versionInfoFile), serverModifiedDatetime.ToString());
+            File.WriteAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(updatesFile)), versionInfoFile), serverModifiedDatetime.ToString());
         }
 
         /// <summary>
@@ -150,7 +151,7 @@ namespace SAMPLauncher
             File.Copy(sevenZipExtractor, sevenZipExtractorDest);
             File.Copy(sevenZip_x86, sevenZip_x86Dest);
             File.Copy(sevenZip_x64, sevenZip_x64Dest);
-            Process.Start(updaterDir, unpackerModeKeyword + " \"" + updatesFile + "\"");
+            Process.Start(updaterDir, unpackerModeKeyword + " \"" + updatesFile + "\" " + serverModifiedDatetime.Ticks);
             Environment.Exit(0);
         }
 

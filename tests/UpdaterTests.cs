@@ -17,7 +17,7 @@ namespace SAMPLauncher.Tests
         readonly string root = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         readonly string app;
         readonly HttpListener listener = new HttpListener();
-        readonly byte[] archive;
+        byte[] archive;
         Process client;
         int requests;
 
@@ -66,7 +66,10 @@ namespace SAMPLauncher.Tests
 
         void RunClient()
         {
-            client = Process.Start(new ProcessStartInfo("mono", "ExampleClient.exe") { WorkingDirectory = app, UseShellExecute = false });
+            ProcessStartInfo info = new ProcessStartInfo("mono", "ExampleClient.exe") { WorkingDirectory = app, UseShellExecute = false };
+            // Сообщения об ошибках некому закрыть: без дисплея программа завершается на них
+            info.EnvironmentVariables.Remove("DISPLAY");
+            client = Process.Start(info);
             Assert.True(client.WaitForExit(30000));
         }
 
@@ -84,6 +87,17 @@ namespace SAMPLauncher.Tests
             Assert.False(File.Exists(Path.Combine(app, "updates.rar")));
             Assert.False(Directory.Exists(Path.Combine(app, "Updater")));
             Assert.Equal(ServerDate, DateTime.Parse(File.ReadAllText(Path.Combine(app, "appLastMod.ver"))).ToUniversalTime());
+        }
+
+        [Fact]
+        public void FailedUnpackSavesNoDateAndNextStartDownloadsAgain()
+        {
+            // Архив, скачанный не полностью
+            Array.Resize(ref archive, archive.Length / 2);
+            RunClient();
+            RunClient();
+            Assert.Equal(4, requests);
+            Assert.False(File.Exists(Path.Combine(app, "appLastMod.ver")));
         }
 
         [Fact]

@@ -148,9 +148,9 @@ namespace SAMPLauncher
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater", "x86"));
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater", "x64"));
             File.Copy(Application.ExecutablePath, updaterDir);
-            File.Copy(sevenZipExtractor, sevenZipExtractorDest);
-            File.Copy(sevenZip_x86, sevenZip_x86Dest);
-            File.Copy(sevenZip_x64, sevenZip_x64Dest);
+            File.Copy(sevenZipExtractor, sevenZipExtractorDest, true);
+            File.Copy(sevenZip_x86, sevenZip_x86Dest, true);
+            File.Copy(sevenZip_x64, sevenZip_x64Dest, true);
             Process.Start(updaterDir, unpackerModeKeyword + " \"" + updatesFile + "\" " + serverModifiedDatetime.Ticks);
             Environment.Exit(0);
         }

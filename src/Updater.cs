@@ -138,7 +138,7 @@ namespace SAMPLauncher
         /// </summary>
         private void StartUnpacker()
         {
-            string updaterDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater", "updater[" + Path.GetRandomFileName() + "]" + ".exe");
+            string updaterFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater", "updater[" + Path.GetRandomFileName() + "].exe");
             string sevenZipExtractor = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SevenZipExtractor.dll");
             string sevenZipExtractorDest = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater", "SevenZipExtractor.dll");
             string sevenZip_x86 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"x86", "7z.dll");
@@ -147,11 +147,11 @@ namespace SAMPLauncher
             string sevenZip_x64Dest = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater", "x64", "7z.dll");
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater", "x86"));
             Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater", "x64"));
-            File.Copy(Application.ExecutablePath, updaterDir);
+            File.Copy(Application.ExecutablePath, updaterFile);
             File.Copy(sevenZipExtractor, sevenZipExtractorDest, true);
             File.Copy(sevenZip_x86, sevenZip_x86Dest, true);
             File.Copy(sevenZip_x64, sevenZip_x64Dest, true);
-            Process.Start(updaterDir, unpackerModeKeyword + " \"" + updatesFile + "\" " + serverModifiedDatetime.Ticks);
+            Process.Start(updaterFile, unpackerModeKeyword + " \"" + updatesFile + "\" " + serverModifiedDatetime.Ticks);
             Environment.Exit(0);
         }
 

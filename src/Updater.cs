@@ -170,15 +170,15 @@ namespace SAMPLauncher
             else return false;
         }
 
-        private bool UnpackArchive(string ArchivePath)
+        private bool UnpackArchive(string archivePath)
         {
-            string destination = Path.GetDirectoryName(Path.GetFullPath(ArchivePath));
+            string destination = Path.GetDirectoryName(Path.GetFullPath(archivePath));
             string destinationRoot = destination.EndsWith(Path.DirectorySeparatorChar.ToString())
                 ? destination
                 : destination + Path.DirectorySeparatorChar;
             try
             {
-                using (ArchiveFile archiveFile = new ArchiveFile(ArchivePath))
+                using (ArchiveFile archiveFile = new ArchiveFile(archivePath))
                 {
                     foreach (Entry entry in archiveFile.Entries)
                     {

@@ -204,7 +204,7 @@ namespace SAMPLauncher
             if (Directory.Exists(updaterDir))
             {
                 // Поиск и завершение процессов установки, запущенных ранее
-                string[] updaterFiles = Directory.GetFiles(Path.Combine(Application.StartupPath, "Updater"), "updater[*].exe");
+                string[] updaterFiles = Directory.GetFiles(updaterDir, "updater[*].exe");
                 for (int i = 0; i < updaterFiles.Length; i++)
                 {
                     foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(updaterFiles[i])))
